@@ -44,14 +44,18 @@ public abstract class GameTest
         return text.ToString();
     }
 
-    // A world with the given wind and a hub under open sky, with a feeder wired under it when asked.
-    protected static PowerSolarPanel Hub(float wind, out PowerSolarPanel feeder, bool chain = false)
+    // A world with the given wind and a hub under open sky.
+    protected static PowerSolarPanel Hub(float wind)
     {
         Program.MakeWorld(wind);
-        PowerSolarPanel hub = Program.PlaceTurbine(Turbine, HubAt);
-        feeder = chain ? Program.PlaceTurbine(Turbine, FeederAt) : null;
-        Assert.True(!chain || PowerManager.Instance.SetParent(feeder, hub));
-        return hub;
+        return Program.PlaceTurbine(Turbine, HubAt);
+    }
+
+    protected static PowerSolarPanel FeederUnder(PowerSolarPanel hub)
+    {
+        PowerSolarPanel feeder = Program.PlaceTurbine(Turbine, FeederAt);
+        Assert.True(PowerManager.Instance.SetParent(feeder, hub));
+        return feeder;
     }
 }
 
@@ -82,7 +86,7 @@ public class PowerTests : GameTest
     [Fact]
     public void LoneTurbineMakesWindPowerForItsChildren()
     {
-        PowerSolarPanel hub = Hub(8.0f, out _);
+        PowerSolarPanel hub = Hub(8.0f);
         PowerConsumer light = Program.Consumer(hub, new Vector3i(2, 9, 6));
         string log = Capture(() => Program.RunFrames(0.5f));
 
@@ -97,7 +101,8 @@ public class PowerTests : GameTest
     [Fact]
     public void ChainPoolsItsOutputAndFeedsThroughTheFeeder()
     {
-        PowerSolarPanel hub = Hub(8.0f, out PowerSolarPanel feeder, true);
+        PowerSolarPanel hub = Hub(8.0f);
+        PowerSolarPanel feeder = FeederUnder(hub);
         PowerConsumer atHub = Program.Consumer(hub, new Vector3i(2, 9, 6));
         PowerConsumer atFeeder = Program.Consumer(feeder, new Vector3i(4, 9, 6));
         Program.RunFrames(0.5f);
@@ -124,11 +129,11 @@ public class PowerTests : GameTest
     [Fact]
     public void OnlyTurbinesMayBeWiredUnderTurbines()
     {
-        PowerSolarPanel hub = Hub(8.0f, out PowerSolarPanel feeder, true);
+        PowerSolarPanel hub = Hub(8.0f);
+        FeederUnder(hub);
         Vector3i at = new Vector3i(6, 10, 2);
         PowerSolarPanel solar = new PowerSolarPanel { Position = at, TileEntity = new TileEntityPowerSource(at) };
 
-        Assert.Same(hub, feeder.Parent);
         Assert.False(PowerManager.Instance.SetParent(solar, hub));
         Assert.False(PowerManager.Instance.SetParent(hub, solar));
     }
@@ -138,7 +143,7 @@ public class PowerTests : GameTest
     [InlineData(30.0f, 30)] // capped at factor 1
     public void WindFactorHasAFloorAndACap(float wind, int making)
     {
-        PowerSolarPanel hub = Hub(wind, out _);
+        PowerSolarPanel hub = Hub(wind);
         Program.RunFrames(0.5f);
         Assert.Equal(making, hub.CurrentPower);
     }
@@ -146,7 +151,7 @@ public class PowerTests : GameTest
     [Fact]
     public void UnknownWindKeepsTheLastFactor()
     {
-        PowerSolarPanel hub = Hub(20.0f, out _);
+        PowerSolarPanel hub = Hub(20.0f);
         Program.RunFrames(0.5f);
         WeatherManager.Instance.biomeWeather.Clear();
         Program.RunFrames(2.5f);
@@ -156,7 +161,7 @@ public class PowerTests : GameTest
     [Fact]
     public void RoofTakesLoneHubDarkAndDisconnectsOnce()
     {
-        PowerSolarPanel hub = Hub(8.0f, out _);
+        PowerSolarPanel hub = Hub(8.0f);
         PowerConsumer light = Program.Consumer(hub, new Vector3i(2, 9, 6));
         Program.RunFrames(0.5f);
         Program.Roof(HubAt + new Vector3i(0, 3, 0));
@@ -169,7 +174,7 @@ public class PowerTests : GameTest
         Assert.Equal(0, hub.CurrentPower);
         Assert.False(hub.HasLight);
         Assert.False(light.IsPowered);
-        Assert.Equal(1, Regex.Matches(log, "on/off sound").Count);
+        Assert.Single(Regex.Matches(log, "on/off sound"));
 
         // Later dark passes leave the children alone.
         light.IsPowered = true;
@@ -180,7 +185,8 @@ public class PowerTests : GameTest
     [Fact]
     public void SwitchedOffHubClearsEveryShareAndOffPassesThroughFeeder()
     {
-        PowerSolarPanel hub = Hub(8.0f, out PowerSolarPanel feeder, true);
+        PowerSolarPanel hub = Hub(8.0f);
+        PowerSolarPanel feeder = FeederUnder(hub);
         PowerConsumer atFeeder = Program.Consumer(feeder, new Vector3i(4, 9, 6));
         Program.RunFrames(0.5f);
 
@@ -226,7 +232,7 @@ public class BlockTests : GameTest
     [Fact]
     public void RotorGetsOneSpinTurningWithTheWind()
     {
-        Hub(8.0f, out _);
+        Hub(8.0f);
         Transform model = Program.Model();
         Program.Activate(HubAt, model);
         Program.Activate(HubAt, model);
@@ -243,7 +249,7 @@ public class BlockTests : GameTest
     [Fact]
     public void ModelWithoutRotorIsNamedInAWarning()
     {
-        Hub(8.0f, out _);
+        Hub(8.0f);
         GameObject model = new GameObject("Bare");
         new GameObject("Tower").transform.SetParent(model.transform);
         new GameObject("Blades").transform.SetParent(model.transform);
@@ -255,7 +261,7 @@ public class BlockTests : GameTest
     [Fact]
     public void SwitchedOffTurbineEasesItsRotorToAStop()
     {
-        PowerSolarPanel hub = Hub(8.0f, out _);
+        PowerSolarPanel hub = Hub(8.0f);
         Transform model = Program.Model();
         Program.Activate(HubAt, model);
         Transform rotor = model.Find("Head").Find("Rotor");
@@ -277,7 +283,7 @@ public class ConsoleTests : GameTest
     [Fact]
     public void WindturbineListsEveryTurbine()
     {
-        Hub(8.0f, out _, true);
+        FeederUnder(Hub(8.0f));
         Program.RunFrames(0.5f);
         string[] lines = Capture(() => SdtdConsole.Instance.ExecuteSync("windturbine")).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
