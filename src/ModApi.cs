@@ -7,6 +7,8 @@
  * power and on/off updates straight through to their children. Per-panel figures live in a weak
  * table keyed by panel, and a console command prints them.
  */
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
@@ -73,15 +75,15 @@ namespace ZenvoMex
         /// Entries are created on first lookup and go away with their panel, so nothing has to
         /// remove them when a turbine is destroyed.
         /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<PowerSolarPanel, State> states
-            = new System.Runtime.CompilerServices.ConditionalWeakTable<PowerSolarPanel, State>();
+        private static readonly ConditionalWeakTable<PowerSolarPanel, State> states
+            = new ConditionalWeakTable<PowerSolarPanel, State>();
 
         /// <summary>
         /// Scratch list refilled by Collect on each hub pass and read by ShareOut, so ShareOut
         /// always works on the chain gathered just before it.
         /// </summary>
-        private static readonly System.Collections.Generic.List<PowerSolarPanel> group
-            = new System.Collections.Generic.List<PowerSolarPanel>();
+        private static readonly List<PowerSolarPanel> group
+            = new List<PowerSolarPanel>();
 
         public static State StateOf(PowerSolarPanel panel)
         {
@@ -180,7 +182,7 @@ namespace ZenvoMex
             panel.CurrentPower = (ushort)Output(panel);
         }
 
-        private static void Collect(PowerSolarPanel panel, System.Collections.Generic.List<PowerSolarPanel> into)
+        private static void Collect(PowerSolarPanel panel, List<PowerSolarPanel> into)
         {
             // Adds the panel before its turbine children, recursing depth first; children that are
             // not turbines are left out and get their power through the hub's send loop and Relay
@@ -517,7 +519,7 @@ namespace ZenvoMex
             spin.MaxSpeed = RotorSpeed;
         }
 
-        private static System.Collections.Generic.IEnumerable<string> Children(Transform t)
+        private static IEnumerable<string> Children(Transform t)
         {
             foreach (Transform c in t)
             {
@@ -540,7 +542,7 @@ namespace ZenvoMex
             return "ZenvoMex: list turbines with sky light, wind and output";
         }
 
-        public override void Execute(System.Collections.Generic.List<string> _params, CommandSenderInfo _senderInfo)
+        public override void Execute(List<string> _params, CommandSenderInfo _senderInfo)
         {
             PowerManager manager = PowerManager.Instance;
             if (manager == null)
