@@ -555,7 +555,7 @@ namespace ZenvoMex
             foreach (PowerItem item in manager.PowerItemDictionary.Values)
             {
                 // Only solar panels standing on turbine blocks are listed and counted.
-                if (!(item is PowerSolarPanel panel) || !(Wind.TurbineOf(panel) is BlockWindTurbine blade))
+                if (!(item is PowerSolarPanel panel) || !(Wind.TurbineOf(panel) is BlockWindTurbine turbine))
                 {
                     continue;
                 }
@@ -563,7 +563,7 @@ namespace ZenvoMex
 
                 float wind = Wind.At(panel.Position);
                 World world = GameManager.Instance.World;
-                Vector3i above = panel.Position + new Vector3i(0, blade.Height, 0);
+                Vector3i above = panel.Position + new Vector3i(0, turbine.Height, 0);
                 // Gives -1 when the chunk above is not loaded.
                 int skyAbove = world.GetChunkFromWorldPos(above) is Chunk chunk
                     ? chunk.GetLight(World.toBlockXZ(above.x), above.y, World.toBlockXZ(above.z), Chunk.LIGHT_TYPE.SUN)
@@ -578,7 +578,7 @@ namespace ZenvoMex
                     : $"hub of {state.Members} supply {state.Pool} used {state.Used}";
 
                 SdtdConsole.Instance.Output(
-                    $"{panel.Position} height {blade.Height} biome {biome?.m_sBiomeName} wind {wind:0.0} factor {Wind.FactorOf(panel):0.00} " +
+                    $"{panel.Position} height {turbine.Height} biome {biome?.m_sBiomeName} wind {wind:0.0} factor {Wind.FactorOf(panel):0.00} " +
                     $"sunLight {panel.sunLight} skyAbove({above}) {skyAbove} on {panel.IsOn} hasLight {panel.HasLight} " +
                     $"making {Wind.Output(panel)} max {panel.MaxOutput}/{panel.MaxPower} used {panel.LastPowerUsed} {status} children {panel.Children.Count} te {panel.TileEntity != null}");
             }
